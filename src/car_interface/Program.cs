@@ -12,7 +12,7 @@ namespace Car_Interface
         static string _input, _mutex_name, _output, _port, _steer_port;
         static string[] _motor_ports, _US_ports;
         static int _max_steer_angle;
-        static private string _configDir = "car_interface.config";
+        static private string _configFile = "car_interface.config";
 
         #endregion
 
@@ -133,7 +133,7 @@ namespace Car_Interface
 
         static void LoadConfig()
         {
-            var temp = File.ReadAllLines(_configDir);
+            var temp = File.ReadAllLines(_configFile);
 
             _input = FindLineWithStringInFile("input", temp).Split('>')[1];
             _mutex_name = FindLineWithStringInFile("mutex_name", temp).Split('>')[1];
