@@ -39,10 +39,9 @@ namespace Car_Interface
             }
             Console.WriteLine("Config loaded");
 
-            bool created;
             try
             {
-                _mutex = new Mutex(false, _mutex_name, out created);
+                _mutex = new Mutex(false, _mutex_name);
                 Console.WriteLine("Mutex Created");
                 _brick = new Brick<Sensor, Sensor, Sensor, Sensor>(_port);
                 _brick.Connection.Open();
