@@ -141,11 +141,9 @@ namespace Car_Interface
             _steer_port = FindLineWithStringInFile("steer_port", temp).Split('>')[1];
 
 
-            string tmpStr = FindLineWithStringInFile("motor_ports", temp).Split('>')[1];
-            _motor_ports = tmpStr.Split(',');
+            _motor_ports = FindLineWithStringInFile("motor_ports", temp).Split('>')[1].Split(',');
 
-            tmpStr = FindLineWithStringInFile("US_ports", temp).Split('>')[1];
-            _US_ports = tmpStr.Split(',');
+            _US_ports = FindLineWithStringInFile("US_ports", temp).Split('>')[1].Split(',');
 
             _max_steer_angle = int.Parse(FindLineWithStringInFile("steer_max_angle", temp).Split('>')[1]);
         }
